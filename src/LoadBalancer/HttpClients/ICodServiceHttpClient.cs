@@ -1,0 +1,9 @@
+using LoadBalancer.Models;
+
+namespace LoadBalancer.HttpClients
+{
+    public interface ICodServiceHttpClient
+    {
+        Task<CodBalancerOptions> GetBalancerOptionsAsync();
+    }
+}
