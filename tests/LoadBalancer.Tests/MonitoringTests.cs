@@ -38,16 +38,18 @@ namespace LoadBalancer.Tests
         public void UnusableServersScore999AndWeightDividesTheScore()
         {
             var data = new TrackData { CPUUsedPercent = 50, TotalMemory = 100, AvailableMemory = 50, IsAnswer = true };
-            using var balancer = new Balancer(Server(1), Server(2, weight: 2), Server(3, enabled: false), Server(4), Server(5));
+            using var balancer = new Balancer(Server(1), Server(2, weight: 2), Server(3, enabled: false), Server(4), Server(5), Server(6, weight: 0), Server(7));
             balancer.Answers.Json["127.0.0.1"] = data;
             balancer.Answers.Json["127.0.0.2"] = data;
             balancer.Answers.Json["127.0.0.3"] = data;
             balancer.Answers.Json["127.0.0.5"] = data with { IsAnswer = false };
+            balancer.Answers.Json["127.0.0.6"] = data;
+            balancer.Answers.Json["127.0.0.7"] = data with { TotalMemory = 0 };
             balancer.Open();
             using var client = new Client(balancer.Port);
 
             client.Ask("RELOADCFG");
-            var rows = ByHost(client.Snapshot(rows => rows.Length == 5 && rows.Count(x => LoadValue(x) < 999) == 2));
+            var rows = ByHost(client.Snapshot(rows => rows.Length == 7 && rows.Count(x => LoadValue(x) < 999) == 3));
 
             Assert.Equal(0.2, LoadValue(rows["127.0.0.1"]), 4);
             Assert.Equal(0.1, LoadValue(rows["127.0.0.2"]), 4);
@@ -55,6 +57,9 @@ namespace LoadBalancer.Tests
             Assert.False(rows["127.0.0.4"].GetProperty("IsOn").GetBoolean());
             Assert.Equal(999, LoadValue(rows["127.0.0.4"]));
             Assert.Equal(999, LoadValue(rows["127.0.0.5"]));
+            // A weight of 0 makes the server unusable; a total memory of 0 gives no memory share.
+            Assert.Equal(999, LoadValue(rows["127.0.0.6"]));
+            Assert.Equal(0.1, LoadValue(rows["127.0.0.7"]), 4);
         }
 
         [Fact]

@@ -182,9 +182,9 @@ namespace LoadBalancer.Services.Balancing
                     {
                         if (monitorData.IsOn && monitorData.Enabled && monitorData.IsAppAnswer)
                         {
-                            // Used-memory fraction; a TotalMemory of 0 gives NaN or infinity
-                            // rather than an exception, since this is float division.
-                            var KMemory = (float)(monitorData.TotalMemory - monitorData.AvailableMemory) / monitorData.TotalMemory;
+                            // Used-memory fraction; a TotalMemory of 0 gives 0, as the shares
+                            // below do for a zero total.
+                            var KMemory = monitorData.TotalMemory > 0 ? (float)(monitorData.TotalMemory - monitorData.AvailableMemory) / monitorData.TotalMemory : 0;
                             var KReferenceCount = totalReferenceCount > 0 ? (float)monitorData.ReferenceCount / totalReferenceCount : 0;
                             var KResponseTime = totalResponseTime > 0 ? (float)monitorData.ResponseTime / totalResponseTime : 0;
                             var KWelletecAppMemory = totalWelletecAppMemorySize > 0 ? (float)monitorData.WelletecAppMemorySize / totalWelletecAppMemorySize : 0;
@@ -199,8 +199,8 @@ namespace LoadBalancer.Services.Balancing
                                 KWelletecAppMemory * _codBalancerOptions.KAppServerMemory / 100f;
 
                             // Higher Weight lowers the score, so that server is preferred; a
-                            // Weight of 0 gives infinity.
-                            monitorData.LoadValue = loadValue / monitorData.Connection.Weight;
+                            // Weight of 0 marks the server unusable with 999.
+                            monitorData.LoadValue = monitorData.Connection.Weight != 0 ? loadValue / monitorData.Connection.Weight : 999;
                         }
                         else
                         {
