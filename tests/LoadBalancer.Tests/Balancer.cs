@@ -5,6 +5,7 @@ using LoadBalancer.Services.Balancing;
 using LoadBalancer.Tcp;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Http.Json;
@@ -71,13 +72,13 @@ namespace LoadBalancer.Tests
         };
 
         /// <summary>
-        /// Builds a BalancingService and opens its TcpServer, since Start stops at the refused
-        /// licence.
+        /// Builds a BalancingService, with any given services in place of the host's, and opens
+        /// its TcpServer, since Start stops at the refused licence.
         /// </summary>
-        public BalancingService Open()
+        public BalancingService Open(params object[] services)
         {
             var tcpServer = new TcpServer();
-            _service = ActivatorUtilities.CreateInstance<BalancingService>(Host.Services, tcpServer);
+            _service = ActivatorUtilities.CreateInstance<BalancingService>(Host.Services, [tcpServer, .. services]);
             tcpServer.Port = Port;
             tcpServer.Open();
             return _service;
@@ -96,6 +97,29 @@ namespace LoadBalancer.Tests
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             return port;
+        }
+    }
+
+    /// <summary>
+    /// BalancingService's logger: counts the monitoring passes begun and holds the first one,
+    /// before it takes its lock, until Release is set.
+    /// </summary>
+    internal sealed class HeldMonitoring : ILogger<BalancingService>
+    {
+        public readonly ManualResetEventSlim Entered = new(), Release = new();
+        public int Passes;
+
+        public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
+
+        public bool IsEnabled(LogLevel logLevel) => true;
+
+        public void Log<TState>(LogLevel logLevel, EventId eventId, TState state, Exception? exception, Func<TState, Exception?, string> formatter)
+        {
+            if (formatter(state, exception) == "Start monitoring..." && Interlocked.Increment(ref Passes) == 1)
+            {
+                Entered.Set();
+                Release.Wait();
+            }
         }
     }
 

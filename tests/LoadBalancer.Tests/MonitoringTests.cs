@@ -63,6 +63,23 @@ namespace LoadBalancer.Tests
         }
 
         [Fact]
+        public void StopEndsAPassThatWasWaitingToStart()
+        {
+            using var balancer = new Balancer();
+            var logger = new HeldMonitoring();
+            var service = balancer.Open(logger);
+            using var client = new Client(balancer.Port);
+            client.Ask("RELOADCFG");
+            Assert.True(logger.Entered.Wait(5000));
+
+            service.Stop();
+            logger.Release.Set();
+
+            Thread.Sleep(500);
+            Assert.Equal(1, logger.Passes);
+        }
+
+        [Fact]
         public void ReloadReplacesTheServerList()
         {
             using var balancer = new Balancer(Server(1), Server(2));

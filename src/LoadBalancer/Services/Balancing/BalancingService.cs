@@ -43,6 +43,12 @@ namespace LoadBalancer.Services.Balancing
         private volatile List<TrackerDataProviderThread> _trackerDataProviders = [];
         private readonly Timer _timer;
 
+        /// <summary>
+        /// Set by Stop under the timer lock, so a timer callback that waited on that lock neither
+        /// scores nor re-arms the stopped or disposed timer; Start clears it.
+        /// </summary>
+        private bool _stopped;
+
         private volatile string _optimalConnection = string.Empty;
         private volatile string _monitoringSnapshot = string.Empty;
 
@@ -110,6 +116,7 @@ namespace LoadBalancer.Services.Balancing
 
                 // The timer is one-shot; each Monitoring pass re-arms it in its finally block, so
                 // passes never overlap.
+                _stopped = false;
                 _timer.Change(_balancerOptions.MonitoringInterval, Timeout.Infinite);
 
                 _logger.LogInformation("Служба балансировки запущена");
@@ -133,6 +140,7 @@ namespace LoadBalancer.Services.Balancing
             {
                 _serverLicense.Release();
 
+                _stopped = true;
                 _timer.Change(Timeout.Infinite, Timeout.Infinite);
                 _logger.LogInformation("Останавливаем потоки...");
 
@@ -162,6 +170,11 @@ namespace LoadBalancer.Services.Balancing
 
             lock (_timerLock)
             {
+                if (_stopped)
+                {
+                    return;
+                }
+
                 // Disarms the timer while the pass runs; the finally block re-arms it even after
                 // an exception.
                 _timer.Change(Timeout.Infinite, Timeout.Infinite);
