@@ -55,7 +55,7 @@ internal class Program
                     isJson: false,
                     fileSizeLimitBytes: hostContext.Configuration.GetValue("Serilog:FileSizeLimitBytes", 100* 1024 * 1024),
                     retainedFileCountLimit: hostContext.Configuration.GetValue("Serilog:RetainedFileCountLimit", 7),
-                    outputTemplate: "{Timestamp:HH:mm:ss:ms}\t[{Level:u4}] {SourceContext:l}:{NewLine}\t{Message}{NewLine}{Exception}");
+                    outputTemplate: "{Timestamp:HH:mm:ss:fff}\t[{Level:u4}] {SourceContext:l}:{NewLine}\t{Message}{NewLine}{Exception}");
             }
         });
         hostBuilder.ConfigureServices((hostContext, sc) =>  
