@@ -287,11 +287,11 @@ namespace LoadBalancer.Services.Balancing
             string GetTcpCommand(string data) => data.ExtractWord(' ');
 
             // Returns null when no bytes are waiting; the event is then ignored without a reply.
-            var d = ReadStream(connection.Socket);
+            var bytes = ReadStream(connection.Socket);
 
-            if (d != null)
+            if (bytes != null)
             {
-                var data = Encoding.GetEncoding(_balancerOptions.TcpServerEncoding).GetString(d);
+                var data = Encoding.GetEncoding(_balancerOptions.TcpServerEncoding).GetString(bytes);
                 // Only the first space-separated word is matched, so arguments after the command
                 // are ignored.
                 var cmd = GetTcpCommand(data.TrimEnd(new[] { '\r', '\n' }));
