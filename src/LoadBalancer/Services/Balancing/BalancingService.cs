@@ -380,14 +380,13 @@ namespace LoadBalancer.Services.Balancing
                             {
                                 lock (_monitoringSnapshotLock)
                                 {
-                                    var monitoringOptions = _monitoringSnapshot;
-                                    if (!string.IsNullOrEmpty(monitoringOptions))
+                                    if (!string.IsNullOrEmpty(_monitoringSnapshot))
                                     {
                                         // Prefix is four hex digits holding the payload length
                                         // plus 2 for CRLF, e.g. 26 characters gives "001C". It
                                         // counts characters, not encoded bytes, and overflows four
                                         // digits past 65533.
-                                        outData = (monitoringOptions.Length + 2).ToString("X4") + monitoringOptions; //длина строки + 2 байта на CRLF
+                                        outData = (_monitoringSnapshot.Length + 2).ToString("X4") + _monitoringSnapshot; //длина строки + 2 байта на CRLF
                                         _logger.LogTrace("GETDATA: {0}", outData);
                                     }
                                 }
